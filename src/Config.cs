@@ -5,7 +5,7 @@ using RoR2;
 using System;
 using UnityEngine;
 using Lanrania;
-using static MagriderHorn;
+using static Magrider.MagriderHorn;
 using static Lanrania.RoO;
 
 /*

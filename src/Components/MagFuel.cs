@@ -95,7 +95,7 @@ namespace Magrider.Components
                     // syncCooldown is static and shared by every instance. While it is zero the
                     // fuel is sent every fixed step.
                     if (syncCooldown == 0) {
-                        CallCmdSyncFuel(fuelRemaining);
+                        CmdSyncFuel(fuelRemaining);
                     } else {
                         syncCooldown = Mathf.Max(syncCooldown - Time.deltaTime, 0);
                     }
