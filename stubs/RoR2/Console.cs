@@ -1,5 +1,6 @@
-// Stand-in for the game's console (RoR2): commands are static methods marked [ConCommand] in any
-// loaded assembly; the host's part runs one by its name, as a player typing it would.
+// Stand-in for the game's console (RoR2): commands are static methods marked [ConCommand] in the
+// loaded assemblies that reference the game; the host's part runs one by its name, as a player
+// typing it would.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,7 +35,9 @@ namespace RoR2 {
         /// <summary>Runs a command line such as "magrider_flip 2"; false when no command has that name.</summary>
         public static bool SubmitCmd(string commandLine) {
             var words = commandLine.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var game = typeof(Console).Assembly;
             var method = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => a == game || a.GetReferencedAssemblies().Any(r => r.Name == game.GetName().Name))
                 .SelectMany(a => { try { return a.GetTypes(); } catch(ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .FirstOrDefault(m => m.GetCustomAttribute<ConCommandAttribute>()?.commandName == words[0]);
