@@ -1,6 +1,6 @@
 // Stand-in for the game's catalogs and registries (RoR2): body catalog, instance tracker, language
 // folders, items, buffs and skill definitions. State is kept in plain collections; the host's part
-// makes a catalog available.
+// makes a catalog available, and unavailable again for a fresh game.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +22,11 @@ namespace RoR2 {
             if(available) return;
             available = true;
             onAvailable?.Invoke();
+            onAvailable = null;
+        }
+
+        internal void Reset() {
+            available = false;
             onAvailable = null;
         }
     }

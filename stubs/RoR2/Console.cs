@@ -1,5 +1,6 @@
 // Stand-in for the game's console (RoR2): commands are static methods marked [ConCommand] in any
-// loaded assembly; the host's part runs one by its name, as a player typing it would.
+// loaded assembly built against the game; the host's part runs one by its name, as a player typing
+// it would.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,7 +35,8 @@ namespace RoR2 {
         /// <summary>Runs a command line such as "magrider_flip 2"; false when no command has that name.</summary>
         public static bool SubmitCmd(string commandLine) {
             var words = commandLine.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            var method = AppDomain.CurrentDomain.GetAssemblies()
+            var game = typeof(ConCommandAttribute).Assembly.GetName().Name;
+            var method = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetReferencedAssemblies().Any(r => r.Name == game))
                 .SelectMany(a => { try { return a.GetTypes(); } catch(ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .FirstOrDefault(m => m.GetCustomAttribute<ConCommandAttribute>()?.commandName == words[0]);
