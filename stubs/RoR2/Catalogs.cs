@@ -11,7 +11,7 @@ namespace RoR2 {
 
     public class ResourceAvailability {
         event Action onAvailable;
-        public bool available { get; internal set; }
+        public bool available { get; private set; }
 
         public void CallWhenAvailable(Action callback) {
             if(available) callback();

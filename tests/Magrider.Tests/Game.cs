@@ -24,6 +24,7 @@ namespace Magrider.Tests {
             foreach(var gameObject in GameObject.all.ToList()) Object.Destroy(gameObject);
             NetworkServer.active = NetworkClient.active = false;
             AkSoundEngine.postedEvents.Clear();
+            BodyCatalog.availability.Reset();
             Paths.ConfigPath = configFolder ?? Directory.CreateTempSubdirectory().FullName;
             return new GameObject("Magrider").AddComponent<Main>();
         }

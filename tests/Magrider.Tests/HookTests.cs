@@ -14,11 +14,8 @@ using Object = UnityEngine.Object;
 using Xunit;
 
 namespace Magrider.Tests {
-    public class HookTests : IDisposable {
-        public void Dispose() => BodyCatalog.availability.available = false;
-
+    public class HookTests {
         static (MagriderController tank, MagriderController other) Start() {
-            BodyCatalog.availability.available = false;
             Game.Start();
             var tank = Game.Tank(Vector3.zero);
             var other = Game.Tank(new Vector3(10, 0, 0));

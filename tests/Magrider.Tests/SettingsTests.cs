@@ -28,7 +28,6 @@ namespace Magrider.Tests {
 
         [Fact]
         public void StatChangesReachPrefabAndSpawnedTanks() {
-            BodyCatalog.availability.Reset();
             Game.Start();
             Config.jumpStrength.configEntry.Value = 2;
             var prefab = Game.Tank(Vector3.zero).gameObject;
@@ -46,7 +45,6 @@ namespace Magrider.Tests {
 
         [Fact]
         public void ReloadCommandReadsTheFile() {
-            BodyCatalog.availability.Reset();
             var file = Game.Start().Config.ConfigFilePath;
             var tank = Game.Tank(Vector3.zero);
             File.WriteAllText(file, File.ReadAllText(file).Replace("Jump Strength = 1", "Jump Strength = 3"));
