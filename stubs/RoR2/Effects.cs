@@ -215,6 +215,15 @@ namespace RoR2 {
                 return controller;
             }
 
+            /// <summary>Gives each overlay (with a prefab) of the HUD's target body its instance on that HUD.</summary>
+            internal static void UpdateHud(UI.HUD hud) {
+                foreach(var c in controllers.ToList()) {
+                    if(hud.targetBodyObject && c.owner == hud.targetBodyObject && c.creationParams.prefab && !c.instances.Exists(i => i && i.transform.parent == hud.mainContainer.transform)) {
+                        c.InstanceAdded(UnityEngine.Object.Instantiate(c.creationParams.prefab, hud.mainContainer.transform));
+                    }
+                }
+            }
+
             public static void RemoveOverlay(OverlayController controller) {
                 controllers.Remove(controller);
                 foreach(var instance in controller.instances) UnityEngine.Object.Destroy(instance);

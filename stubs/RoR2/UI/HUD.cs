@@ -1,6 +1,7 @@
 // Stand-in for the game's HUD and its text element (RoR2.UI): a HUD joins instancesList while
 // enabled, follows targetBodyObject and holds its elements under mainContainer; a text element keeps
-// the text it was asked to show, so what the screen shows can be read.
+// the text it was asked to show, so what the screen shows can be read. Each frame the HUD takes the
+// overlays of its target body.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -18,6 +19,7 @@ namespace RoR2.UI {
 
         void OnEnable() => instancesList.Add(this);
         void OnDisable() => instancesList.Remove(this);
+        void Update() => HudOverlay.HudOverlayManager.UpdateHud(this);
     }
 
     public class HGTextMeshProUGUI : MonoBehaviour {
