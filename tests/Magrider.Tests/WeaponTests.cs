@@ -64,6 +64,10 @@ public class WeaponTests {
         var esm = c.GetComponent<EntityStateMachine>();
         esm.SetState(new Cannon());
         Equal((c.body.damage * 11, 270f), (Shots()[0].damage, Shots()[0].force));
+        Step(4);
+        IsType<Cannon>(esm.state);
+        Step(2);
+        IsType<GenericCharacterMain>(esm.state);
         var primary = c.GetComponent<SkillLocator>().primary;
         foreach(var (reload, steps) in new (EntityState, int)[] { (new CannonReload(), 41), (new BlasterReload(), 20) }) {
             AkSoundEngine.postedEvents.Clear();
@@ -134,7 +138,7 @@ public class WeaponTests {
         Equal(10, a.GetComponent<Rigidbody>().velocity.z, 3);
         Step(3);
         Equal(new[] { x, x, x, 100 }, Health());
-        Step(10);
+        Step(11);
         Hit(a, 20);
         Equal((x - hit, 5), (a.health, Sounds("hit").Length));
         Near(Vector3.one, AkSoundEngine.postedEvents.First(e => e.eventName == "hit").gameObject.transform.position);

@@ -7,8 +7,8 @@ using Magrider.Components;
 namespace Magrider.SkillStates.Weapon
 {
     /// <summary>
-    /// Fires one shell on the authority instance and returns to main right away. Recoil animation
-    /// and the controller's shot callback run on every instance.
+    /// Fires one shell on the authority instance and returns to main after a tenth of the reload
+    /// setting. Recoil animation and the controller's shot callback run on every instance.
     /// </summary>
     public class Cannon : BaseSkillState
     {
@@ -28,7 +28,6 @@ namespace Magrider.SkillStates.Weapon
             base.OnEnter();
             if (isAuthority) {
                 FireCannon();
-                outer.SetNextStateToMain();
             }
 
             MagriderController controller = GetComponent<MagriderController>();
