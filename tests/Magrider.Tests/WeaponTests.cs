@@ -142,6 +142,11 @@ public class WeaponTests {
         Hit(a, 20);
         Equal((x - hit, 5), (a.health, Sounds("hit").Length));
         Near(Vector3.one, AkSoundEngine.postedEvents.First(e => e.eventName == "hit").gameObject.transform.position);
+        var copy = Game.Tank(Vector3.zero, false);
+        Game.Set(copy, "collisionSoundName", "hit");
+        NetworkServer.active = false;
+        typeof(MagriderController).GetMethod("RpcPlayCollisionSound", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(copy, new object[] { Vector3.one, 1f });
+        Equal(6, Sounds("hit").Length);
     }
 
     [Fact]
@@ -156,9 +161,12 @@ public class WeaponTests {
             Equal(count, Sounds("horn").Length);
         }
         Equal("magrider_horn_Colossus_5", Sounds("horn")[0]);
+        var copy = Game.Tank(Vector3.zero, false);
+        typeof(MagriderController).GetMethod("RpcPlayHonk", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(copy, new object[] { 2, 5 });
+        Equal((3, copy.gameObject), (Sounds("horn").Length, AkSoundEngine.postedEvents.Last().gameObject));
         var rig = New<CameraRigController>();
         Config.hornName.configEntry.Value = MagriderHorn.HornName.Bus;
-        StartsWith("magrider_horn_Bus_", Sounds("horn")[2]);
+        StartsWith("magrider_horn_Bus_", Sounds("horn")[3]);
         Same(rig.gameObject, AkSoundEngine.postedEvents.Last().gameObject);
     }
 
