@@ -88,7 +88,6 @@ namespace RoR2 {
         public bool isInFrozenState;
 
         public CharacterBody body => GetComponent<CharacterBody>();
-        public bool alive => health > 0;
 
         public void TakeDamage(DamageInfo damageInfo) => TakeDamageProcess(damageInfo);
 

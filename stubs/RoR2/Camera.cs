@@ -118,7 +118,6 @@ namespace RoR2 {
             }
         }
 
-        internal int overrideCount => overrides.Count;
     }
 
     [RequireComponent(typeof(Camera))]

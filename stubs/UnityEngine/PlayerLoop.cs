@@ -58,8 +58,6 @@ namespace UnityEngine {
             return coroutine;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner) => coroutines.RemoveAll(c => c.owner == (object)owner);
-
         static void RunCoroutines() {
             foreach(var coroutine in coroutines.ToList()) {
                 if(coroutine.owner is null || coroutine.owner.isActiveAndEnabled) {

@@ -25,7 +25,6 @@ namespace UnityEngine {
             rotation = worldRotation;
         }
 
-        public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
 
         public Vector3 position {
@@ -52,11 +51,8 @@ namespace UnityEngine {
             this.rotation = rotation;
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => rotation * vector;
         public Vector3 InverseTransformVector(Vector3 vector) => Quaternion.Inverse(rotation) * vector;
-        public Vector3 TransformPoint(Vector3 point) => position + rotation * point;
 
         public Transform Find(string childName) {
             foreach(var child in children) {
