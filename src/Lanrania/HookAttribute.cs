@@ -28,7 +28,7 @@ namespace Lanrania {
                     foreach(var attr in hook.GetCustomAttributes<HookAttribute>()) {
                         try {
                             var parameters = hook.GetParameters().Select(p => p.ParameterType).ToArray();
-                            var target = FindTarget(attr.type, attr.method, parameters[0]);
+                            var target = FindTarget(attr.type, attr.method);
                             if(parameters[0] == typeof(ILContext)) {
                                 new ILHook(target, (ILContext.Manipulator)hook.CreateDelegate(typeof(ILContext.Manipulator)));
                             }
@@ -44,20 +44,14 @@ namespace Lanrania {
             }
         }
 
-        // One method of that name, or among overloads the one whose parameters orig takes (after self).
-        internal static MethodBase FindTarget(Type type, string name, Type origType) {
-            var methods = type.GetMethods(all).Where(m => m.Name == name).ToArray();
-            if(methods.Length > 1 && origType != typeof(ILContext)) {
-                var args = origType.GetMethod("Invoke").GetParameters().Select(p => p.ParameterType);
-                methods = methods.Where(m => m.GetParameters().Select(p => p.ParameterType).SequenceEqual(args.Skip(m.IsStatic ? 0 : 1))).ToArray();
-            }
-            return methods.FirstOrDefault() ?? throw new MissingMethodException(type.FullName, name);
+        internal static MethodBase FindTarget(Type type, string name) {
+            return type.GetMethod(name, all) ?? throw new MissingMethodException(type.FullName, name);
         }
     }
 
     public static class HookManager {
         /// <summary>An On-hook on type's method, not applied: the caller applies and undoes it.</summary>
         public static IDetour ManualDetour(Type type, string method, Delegate hook) =>
-            new Hook(HookAttribute.FindTarget(type, method, hook.GetType().GetMethod("Invoke").GetParameters()[0].ParameterType), hook, false);
+            new Hook(HookAttribute.FindTarget(type, method), hook, false);
     }
 }

@@ -146,7 +146,7 @@ namespace BepInEx.Configuration {
             Description = description;
         }
 
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
 
         /// <summary>Takes the value (within the acceptable values); on a change, notify saves the file and raises SettingChanged.</summary>
         internal abstract void Set(object value, bool notify);
@@ -167,10 +167,7 @@ namespace BepInEx.Configuration {
             set => Set(value, true);
         }
 
-        public override object BoxedValue {
-            get => value;
-            set => Set(value, true);
-        }
+        public override object BoxedValue => value;
 
         internal override void Set(object newValue, bool notify) {
             var clamped = (T)(Description?.AcceptableValues?.Clamp(newValue) ?? newValue);

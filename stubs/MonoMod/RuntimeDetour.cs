@@ -15,7 +15,7 @@ using Mono.Cecil.Cil;
 using MonoMod.Cil;
 
 namespace MonoMod.RuntimeDetour {
-    public interface IDetour : IDisposable {
+    public interface IDetour {
         bool IsApplied { get; }
         void Apply();
         void Undo();
@@ -37,7 +37,6 @@ namespace MonoMod.RuntimeDetour {
         public bool IsApplied => applied.Contains(this);
         public void Apply() { if(!IsApplied) applied.Add(this); }
         public void Undo() => applied.Remove(this);
-        public void Dispose() => Undo();
 
         internal static TDelegate Chain<TDelegate>(MethodBase target, TDelegate orig) where TDelegate : Delegate {
             foreach(var h in applied.ToArray()) {
@@ -49,21 +48,11 @@ namespace MonoMod.RuntimeDetour {
         // (orig) => (args...) => hook(orig, args...), built once for each delegate type the target passes.
         Func<Delegate, Delegate> Wrap(Type type) {
             if(wrappers.TryGetValue(type, out var wrap)) return wrap;
-            var invoke = type.GetMethod("Invoke");
-            var hookParams = hook.GetType().GetMethod("Invoke").GetParameters();
-            var origType = hookParams[0].ParameterType;
             var o = Expression.Parameter(typeof(Delegate));
-            var args = invoke.GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
-            Expression origArg = origType == type ? Expression.Convert(o, type)
-                : Expression.Convert(Expression.Call(typeof(Delegate).GetMethod(nameof(Delegate.CreateDelegate), new[] { typeof(Type), typeof(object), typeof(string) }),
-                    Expression.Constant(origType), o, Expression.Constant("Invoke")), origType);
-            Expression call = Expression.Invoke(Expression.Constant(hook),
-                args.Select((a, i) => Fit(a, hookParams[i + 1].ParameterType)).Prepend(origArg));
-            var inner = Expression.Lambda(type, invoke.ReturnType == typeof(void) ? call : Fit(call, invoke.ReturnType), args);
-            return wrappers[type] = Expression.Lambda<Func<Delegate, Delegate>>(inner, o).Compile();
+            var args = type.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
+            var call = Expression.Invoke(Expression.Constant(hook), args.Prepend<Expression>(Expression.Convert(o, type)));
+            return wrappers[type] = Expression.Lambda<Func<Delegate, Delegate>>(Expression.Lambda(type, call, args), o).Compile();
         }
-
-        static Expression Fit(Expression e, Type type) => e.Type == type ? e : Expression.Convert(e, type);
     }
 
     public class ILHook : IDetour {
@@ -97,6 +86,5 @@ namespace MonoMod.RuntimeDetour {
         }
 
         public void Undo() => applied.Remove(this);
-        public void Dispose() => Undo();
     }
 }

@@ -21,10 +21,6 @@ namespace RoR2 {
 
     public class EffectComponent : MonoBehaviour {
         public string soundName;
-
-        void Start() {
-            if(!string.IsNullOrEmpty(soundName)) Util.PlaySound(soundName, gameObject);
-        }
     }
 
     public class VFXAttributes : MonoBehaviour {

@@ -71,7 +71,7 @@ namespace EntityStates {
     }
 
     public class BaseState : EntityState {
-        protected float damageStat, attackSpeedStat, critStat, moveSpeedStat;
+        protected float damageStat, attackSpeedStat, critStat;
 
         public override void OnEnter() {
             var body = characterBody;
@@ -79,7 +79,6 @@ namespace EntityStates {
                 damageStat = body.damage;
                 attackSpeedStat = body.attackSpeed;
                 critStat = body.crit;
-                moveSpeedStat = body.moveSpeed;
             }
         }
 

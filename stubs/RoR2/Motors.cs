@@ -39,18 +39,15 @@ namespace RoR2 {
 
     public interface ICharacterGravityParameterProvider {
         CharacterGravityParameters gravityParameters { get; set; }
-        bool useGravity { get; }
     }
 
     public interface ICharacterFlightParameterProvider {
         CharacterFlightParameters flightParameters { get; set; }
-        bool isFlying { get; }
     }
 
     public class CharacterMotor : MonoBehaviour {
         public Vector3 velocity;
         public CharacterGravityParameters gravityParameters;
-        public bool useGravity => gravityParameters.CheckShouldUseGravity();
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(GetComponent<UnityEngine.Networking.NetworkIdentity>());
     }
 

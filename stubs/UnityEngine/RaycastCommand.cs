@@ -12,10 +12,10 @@ namespace UnityEngine {
             this.layerMask = layerMask;
         }
 
-        public Vector3 from { get; set; }
-        public Vector3 direction { get; set; }
-        public float distance { get; set; }
-        public int layerMask { get; set; }
+        public Vector3 from { get; }
+        public Vector3 direction { get; }
+        public float distance { get; }
+        public int layerMask { get; }
 
         /// <summary>Writes the nearest hit of each command, or a default hit (colliderInstanceID 0) for a miss.</summary>
         public static JobHandle ScheduleBatch(NativeArray<RaycastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, JobHandle dependsOn) {

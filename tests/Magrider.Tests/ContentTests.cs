@@ -9,7 +9,6 @@ using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using Xunit;
-using Console = System.Console;
 
 namespace Magrider.Tests {
     public class ContentTests {
@@ -31,18 +30,11 @@ namespace Magrider.Tests {
             Addressables.Place("RoR2/Base/BleedOnHitAndExplode/BleedOnHitAndExplode_Explosion.prefab", new GameObject("Explosion", typeof(EffectComponent), typeof(VFXAttributes)));
         }
 
-        string Load() {
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            try {
-                args = ContentManager.LoadContent(ContentManager.CollectContentPackProviders().Where(p => p.identifier == Main.ModGuid).Take(1).ToList())[0];
-                PlayerLoop.Step(20);
-                Assert.True(ContentManager.loaded);
-                return output.ToString();
-            }
-            finally { Console.SetOut(console); }
-        }
+        string Load() => Game.Logged(() => {
+            args = ContentManager.LoadContent(ContentManager.CollectContentPackProviders().Where(p => p.identifier == Main.ModGuid).Take(1).ToList())[0];
+            PlayerLoop.Step(20);
+            Assert.True(ContentManager.loaded);
+        });
 
         static T Asset<T>(string key) where T : Object => Addressables.LoadAssetAsync<T>(key).Result;
 

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Reflection;
 using Magrider.Components;
 using MotorAPI;
@@ -196,11 +195,7 @@ public class DrivingTests {
     [Fact]
     public void FlipCommandFlipsEveryTankOrWarns() {
         Game.Start();
-        var output = new StringWriter();
-        var console = System.Console.Out;
-        System.Console.SetOut(output);
-        try { RoR2.Console.SubmitCmd("magrider_flip 2"); } finally { System.Console.SetOut(console); }
-        Assert.Contains("No owned Magriders found", output.ToString());
+        Assert.Contains("No owned Magriders found", Game.Logged(() => RoR2.Console.SubmitCmd("magrider_flip 2")));
         var a = Game.Tank(V(0, 5, 0)).transform;
         var b = Game.Tank(V(10, 5, 0)).transform;
         a.rotation = Quaternion.Euler(0, 90, 0);

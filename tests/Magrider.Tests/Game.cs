@@ -29,6 +29,20 @@ namespace Magrider.Tests {
             return new GameObject("Magrider").AddComponent<Main>();
         }
 
+        /// <summary>What the action writes to the console, where the logs and the game's console go.</summary>
+        internal static string Logged(System.Action action) {
+            var output = new StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(output);
+            try {
+                action();
+            }
+            finally {
+                System.Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
         internal static GameObject Ground(Vector3 center, Vector3 size) {
             var ground = new GameObject("Ground");
             ground.transform.position = center;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using EntityStates.VagrantNovaItem;
@@ -45,20 +44,13 @@ namespace Magrider.Tests {
         [Fact]
         public void IlHookOnATargetWithoutItsInstructionsLeavesItAndLogsTheHook() {
             Start();
-            var output = new StringWriter();
-            var console = System.Console.Out;
-            System.Console.SetOut(output);
-            try {
-                var target = typeof(HealthComponent).GetMethod("TakeDamage");
-                foreach(var hook in new[] { "AddArmorPLates_IL_HealthComponent_TakeDamage", "ApplyAntiGrav_IL_VerticalLift_Trigger" }) {
-                    var plain = new ILHook(target, _ => { });
-                    var patched = new ILHook(target, typeof(Hooks).GetMethod(hook, BindingFlags.NonPublic | BindingFlags.Static).CreateDelegate<ILContext.Manipulator>());
-                    Assert.Equal(Ops(plain.instructions), Ops(patched.instructions));
-                    Assert.Contains(hook, output.ToString());
-                }
-            }
-            finally {
-                System.Console.SetOut(console);
+            var target = typeof(HealthComponent).GetMethod("TakeDamage");
+            foreach(var hook in new[] { "AddArmorPLates_IL_HealthComponent_TakeDamage", "ApplyAntiGrav_IL_VerticalLift_Trigger" }) {
+                var plain = new ILHook(target, _ => { });
+                ILHook patched = null;
+                var output = Game.Logged(() => patched = new ILHook(target, typeof(Hooks).GetMethod(hook, BindingFlags.NonPublic | BindingFlags.Static).CreateDelegate<ILContext.Manipulator>()));
+                Assert.Equal(Ops(plain.instructions), Ops(patched.instructions));
+                Assert.Contains(hook, output);
             }
         }
 

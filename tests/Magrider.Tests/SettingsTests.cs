@@ -9,7 +9,6 @@ using RoR2;
 using RoR2.UI;
 using UnityEngine;
 using Xunit;
-using Console = System.Console;
 
 namespace Magrider.Tests {
     public class SettingsTests {
@@ -48,12 +47,9 @@ namespace Magrider.Tests {
             var file = Game.Start().Config.ConfigFilePath;
             var tank = Game.Tank(Vector3.zero);
             File.WriteAllText(file, File.ReadAllText(file).Replace("Jump Strength = 1", "Jump Strength = 3"));
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            try { Assert.True(RoR2.Console.SubmitCmd("magrider_reloadconfig")); } finally { Console.SetOut(console); }
+            var output = Game.Logged(() => Assert.True(RoR2.Console.SubmitCmd("magrider_reloadconfig")));
             Assert.Equal(3, tank.GetComponent<MagriderThrust>().jumpForce);
-            Assert.Contains("Reloaded Magrider config", output.ToString());
+            Assert.Contains("Reloaded Magrider config", output);
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using MonoMod.RuntimeDetour;
@@ -10,16 +9,8 @@ namespace Magrider.Tests {
     public class StartTests {
         [Fact]
         public void PluginStartsAsBepInExStartsIt() {
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            Main plugin;
-            try {
-                plugin = Game.Start();
-            }
-            finally {
-                Console.SetOut(console);
-            }
+            Main plugin = null;
+            var output = Game.Logged(() => plugin = Game.Start());
 
             var file = File.ReadAllText(plugin.Config.ConfigFilePath);
             foreach(var section in new[] { "[Weapons]", "[Magburner]", "[Jump]", "[Stats]", "[Camera]", "[Horn]", "[Magrider Text]" }) {
@@ -30,11 +21,11 @@ namespace Magrider.Tests {
 
             var hooked = Hook.applied.Select(h => h.target.Name).Concat(ILHook.applied.Select(h => h.target.Name)).ToList();
             Assert.Superset(new[] { "TakeDamageProcess", "CanApplyAmmoPack", "FindAttachedBodyMainRenderer", "SafeOnTriggerEnter", "SafeOnTriggerExit" }.ToHashSet(), hooked.ToHashSet());
-            Assert.DoesNotContain("failed to il", output.ToString());
+            Assert.DoesNotContain("failed to il", output);
 
             Assert.Contains(ContentManager.CollectContentPackProviders(), p => p.identifier == "lanrania.magrdier");
             Assert.Contains(Path.Combine(Path.GetDirectoryName(typeof(Main).Assembly.Location), "Language"), Language.CollectLanguageRootFolders());
-            Assert.Contains("Missing Magrider.Bursted.dll", output.ToString());
+            Assert.Contains("Missing Magrider.Bursted.dll", output);
         }
     }
 }
