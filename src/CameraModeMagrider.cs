@@ -43,7 +43,7 @@ namespace Magrider
             // For a pure 90 degree turn about the local X axis, quat (0.707, 0, 0, 0.707), this
             // gives atan2(1, 0) = 90; the identity rotation gives atan2(0, 1) = 0. Atan2 keeps the
             // result in -180..180.
-            var rotationYaw = Mathf.Rad2Deg * Mathf.Atan2(2.0f * (quat.x * quat.w - quat.y * quat.z), 1.0f - 2.0f * (quat.x * quat.x - quat.z * quat.z));
+            var rotationYaw = Mathf.Rad2Deg * Mathf.Atan2(2.0f * (quat.x * quat.w - quat.y * quat.z), 1.0f - 2.0f * (quat.x * quat.x + quat.z * quat.z));
 
             // mod pitch rotates setup has to be done independent of ship, and is then incremented with the above, clamped with pitch max
             data.pitchYaw.pitch = Mathf.Clamp(
@@ -124,7 +124,7 @@ namespace Magrider
                 var quat = target.transform.rotation;
                 // Recomputed from the current rotation every frame, so the pitch offset below
                 // always matches the tank's rotation this frame.
-                var rotationYaw = Mathf.Rad2Deg * Mathf.Atan2(2.0f * (quat.x * quat.w - quat.y * quat.z), 1.0f - 2.0f * (quat.x * quat.x - quat.z * quat.z));
+                var rotationYaw = Mathf.Rad2Deg * Mathf.Atan2(2.0f * (quat.x * quat.w - quat.y * quat.z), 1.0f - 2.0f * (quat.x * quat.x + quat.z * quat.z));
 
                 // Old functions does rawrotation * quaternion.euler(pitch...), we modify the rotation rendertime by rolling the rotation
                 // remember euler angles are done in the order of z/y/x maybe? either way the ship rotation carries the roll, and rotating it like this allows setting pitch

@@ -150,7 +150,7 @@ namespace Magrider
 
             // values for acceleration to be set only at configging anytime, speeds etc. for stats onyl changeable with config
 
-            acceleration.AssignStat((a, b) => { var body = a.GetComponent<CharacterBody>(); body.acceleration = b; body.MarkAllStatsDirty(); });
+            acceleration.AssignStat((a, b) => { var body = a.GetComponent<CharacterBody>(); body.baseAcceleration = b; body.MarkAllStatsDirty(); });
 
             // Each AssignStat applies its value to the body prefab and to live MagriderController
             // objects, both when first available and on every later change.

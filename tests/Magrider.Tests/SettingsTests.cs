@@ -38,7 +38,10 @@ namespace Magrider.Tests {
             Config.jumpTorque.configEntry.Value = 5;
             Config.stickStrength.configEntry.Value = 3;
             Config.acceleration.configEntry.Value = 30;
-            foreach(var body in new[] { prefab, tank })
+            var spawned = Object.Instantiate(prefab);
+            spawned.SetActive(true);
+            PlayerLoop.Step(2);
+            foreach(var body in new[] { spawned, tank })
                 Assert.Equal((5f, 3f, 30f), (body.GetComponent<MagriderThrust>().jumpTorque, body.GetComponent<MagriderHover>().stickStrength, body.GetComponent<CharacterBody>().acceleration));
         }
 

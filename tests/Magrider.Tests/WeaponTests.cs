@@ -204,6 +204,12 @@ public class WeaponTests {
         Config.tpCameraRotate.configEntry.Value = false;
         Step();
         Equal(0, rig.transform.right.y, 2);
+        c.rigidbody.angularVelocity = Vector3.zero;
+        foreach(var yaw in new[] { 0f, 180f }) {
+            c.transform.rotation = Quaternion.Euler(-30, yaw, 0);
+            Step();
+            Near(Quaternion.Euler(10, yaw, 0) * Vector3.forward, rig.transform.forward);
+        }
     }
 
     [Fact]
