@@ -163,7 +163,6 @@ namespace UnityEngine {
             copy.transform = (Transform)map[transform];
             copy.transform.children = new List<Transform>();
             copy.transform.parent = parent;
-            if(parent) parent.children.Add(copy.transform);
             all.Add(copy);
             foreach(var child in transform.children) child.gameObject.CopyInto(map, copy.transform, false);
             return copy;

@@ -1,6 +1,7 @@
 // Stand-in for Unity's physics queries (UnityEngine): Collider, BoxCollider, MeshCollider,
-// Physics, Ray, RaycastHit, LayerMask, Collision. Colliders are world-aligned boxes (a
-// BoxCollider's centre and size around its object's position); no collision solving.
+// Physics, Ray, RaycastHit, LayerMask, Collision. Colliders are boxes (a BoxCollider's centre and
+// size in its object's frame); rays test the box turned with its object, while overlaps, sweeps and
+// ClosestPoint use the world-aligned box that encloses it; no collision solving.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,8 +14,34 @@ namespace UnityEngine {
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
-        /// <summary>The world-aligned box of this collider; a collider without a size is a point at its object.</summary>
-        internal virtual void GetBox(out Vector3 min, out Vector3 max) => min = max = transform.position;
+        /// <summary>The box of this collider in its object's frame; a collider without a size is a point at its object.</summary>
+        internal virtual void GetLocalBox(out Vector3 min, out Vector3 max) => min = max = Vector3.zero;
+
+        /// <summary>The world-aligned box that encloses this collider's box turned with its object.</summary>
+        internal void GetBox(out Vector3 min, out Vector3 max) {
+            GetLocalBox(out var localMin, out var localMax);
+            var rotation = transform.rotation;
+            var center = transform.position + rotation * ((localMin + localMax) / 2);
+            var extent = Vector3.zero;
+            for(int axis = 0; axis < 3; axis++) {
+                var edge = Vector3.zero;
+                edge[axis] = (localMax[axis] - localMin[axis]) / 2;
+                edge = rotation * edge;
+                extent += new Vector3(Mathf.Abs(edge.x), Mathf.Abs(edge.y), Mathf.Abs(edge.z));
+            }
+            min = center - extent;
+            max = center + extent;
+        }
+
+        /// <summary>A ray against this collider's turned box: the ray is taken into the box's frame and the normal turned back.</summary>
+        internal bool Raycast(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal) {
+            var rotation = transform.rotation;
+            var inverse = Quaternion.Inverse(rotation);
+            GetLocalBox(out var min, out var max);
+            var hit = Physics.RayBox(inverse * (origin - transform.position), inverse * direction, min, max, out distance, out normal);
+            normal = rotation * normal;
+            return hit;
+        }
 
         public Vector3 ClosestPoint(Vector3 position) {
             GetBox(out var min, out var max);
@@ -26,10 +53,9 @@ namespace UnityEngine {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
 
-        internal override void GetBox(out Vector3 min, out Vector3 max) {
-            var c = transform.position + center;
-            min = c - size / 2;
-            max = c + size / 2;
+        internal override void GetLocalBox(out Vector3 min, out Vector3 max) {
+            min = center - size / 2;
+            max = center + size / 2;
         }
     }
 
@@ -83,8 +109,7 @@ namespace UnityEngine {
             float best = maxDistance;
             bool found = false;
             foreach(var collider in Colliders(layerMask, queryTriggerInteraction)) {
-                collider.GetBox(out var min, out var max);
-                if(RayBox(origin, direction, min, max, out float distance, out var normal) && distance <= best) {
+                if(collider.Raycast(origin, direction, out float distance, out var normal) && distance <= best) {
                     best = distance;
                     found = true;
                     hitInfo = new RaycastHit { collider = collider, distance = distance, point = origin + direction * distance, normal = normal };
@@ -101,7 +126,7 @@ namespace UnityEngine {
         internal static bool RayBox(Vector3 origin, Vector3 direction, Vector3 min, Vector3 max, out float distance) =>
             RayBox(origin, direction, min, max, out distance, out _);
 
-        /// <summary>Slab test; a ray that starts inside the box does not hit it, as in Unity.</summary>
+        /// <summary>Slab test; a ray that starts inside or on the box does not hit it, as in Unity.</summary>
         internal static bool RayBox(Vector3 origin, Vector3 direction, Vector3 min, Vector3 max, out float distance, out Vector3 normal) {
             float near = float.NegativeInfinity, far = float.PositiveInfinity;
             normal = default;
@@ -121,7 +146,7 @@ namespace UnityEngine {
                 far = Math.Min(far, t2);
             }
             distance = near;
-            return near <= far && near >= 0;
+            return near <= far && near > 0;
         }
     }
 

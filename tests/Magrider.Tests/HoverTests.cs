@@ -30,9 +30,12 @@ namespace Magrider.Tests {
             Step(25, 1, 0);
             Assert.Equal(.5f, hover.groundedPortion);
             Assert.True(tank.isGrounded);
-            Assert.Equal(-2 * 9.81f / 60, Step(100, 1, 0).y, 4);
-            Assert.Equal(0, hover.groundedPortion);
-            Assert.False(tank.isGrounded);
+            foreach(var roll in new[] { 60, 0 }) {
+                turn = Quaternion.Euler(0, 0, roll);
+                Assert.Equal(-2 * 9.81f / 60, Step(100, 1, 0).y, 4);
+                Assert.Equal(0, hover.groundedPortion);
+                Assert.False(tank.isGrounded);
+            }
 
             hover.gravMult = 1;
             Assert.Equal(-2 * 2.5f / 60, Step(0, 1, 1).y - 1, 4);

@@ -63,7 +63,7 @@ namespace Magrider.Tests {
             var hud = new GameObject("HUD").AddComponent<RoR2.UI.HUD>();
             hud.targetBodyObject = tank.gameObject;
             PlayerLoop.Step(2);
-            var image = hud.mainContainer.GetComponentInChildren<Image>();
+            var image = Assert.Single(hud.mainContainer.GetComponentsInChildren<Image>(false));
             Assert.Equal((1.5f + 2 * .00625f) / 2.4f, image.fillAmount, 5);
             Assert.Equal(Color.yellow, image.color);
             Assert.Equal(new Vector2(System.MathF.Log(2.2f * (Mathf.Exp(1) - 1) + 1) * 100, 0), image.GetComponentInParent<RectTransform>().sizeDelta);
@@ -182,6 +182,11 @@ namespace Magrider.Tests {
             Enter(tank, new MagPhaseJump());
             PlayerLoop.Step(15);
             Assert.Equal(z, tank.transform.position.z);
+            Object.Destroy(wall);
+            Game.Ground(tank.transform.position + new Vector3(1.985f, 0, 2.985f), new Vector3(1, 9, 1));
+            Enter(tank, new MagPhaseJump());
+            PlayerLoop.Step(15);
+            Assert.Equal(z + 17.5f, tank.transform.position.z, 4);
         }
     }
 }
