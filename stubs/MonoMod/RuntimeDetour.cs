@@ -25,7 +25,7 @@ namespace MonoMod.RuntimeDetour {
         public static readonly List<Hook> applied = new List<Hook>();
         public readonly MethodBase target;
         public readonly Delegate hook;
-        readonly Dictionary<Type, Func<Delegate, Delegate>> wrappers = new Dictionary<Type, Func<Delegate, Delegate>>();
+        Func<Delegate, Delegate> wrap;
 
         public Hook(MethodBase from, Delegate to) : this(from, to, true) { }
         public Hook(MethodBase from, Delegate to, bool applyByDefault) {
@@ -45,13 +45,13 @@ namespace MonoMod.RuntimeDetour {
             return orig;
         }
 
-        // (orig) => (args...) => hook(orig, args...), built once for each delegate type the target passes.
+        // (orig) => (args...) => hook(orig, args...), built once: the target always passes the same delegate type.
         Func<Delegate, Delegate> Wrap(Type type) {
-            if(wrappers.TryGetValue(type, out var wrap)) return wrap;
+            if(wrap != null) return wrap;
             var o = Expression.Parameter(typeof(Delegate));
             var args = type.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
             var call = Expression.Invoke(Expression.Constant(hook), args.Prepend<Expression>(Expression.Convert(o, type)));
-            return wrappers[type] = Expression.Lambda<Func<Delegate, Delegate>>(Expression.Lambda(type, call, args), o).Compile();
+            return wrap = Expression.Lambda<Func<Delegate, Delegate>>(Expression.Lambda(type, call, args), o).Compile();
         }
     }
 

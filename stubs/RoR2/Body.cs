@@ -70,12 +70,7 @@ namespace RoR2 {
 
     public class DamageInfo {
         public float damage;
-        public GameObject attacker;
-        public Vector3 position, force;
-        public bool crit, canRejectForce;
-        public float procCoefficient;
-        public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
+        public Vector3 force;
     }
 
     public class HealthComponent : MonoBehaviour {

@@ -117,7 +117,6 @@ namespace RoR2 {
                 CharacterCameraParamsData.Blend(ref data, ref currentCameraParamsData, 1);
             }
         }
-
     }
 
     [RequireComponent(typeof(Camera))]

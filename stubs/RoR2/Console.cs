@@ -37,7 +37,7 @@ namespace RoR2 {
             var words = commandLine.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             var game = typeof(ConCommandAttribute).Assembly.GetName().Name;
             var method = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetReferencedAssemblies().Any(r => r.Name == game))
-                .SelectMany(a => { try { return a.GetTypes(); } catch(ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+                .SelectMany(a => a.GetTypes())
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .FirstOrDefault(m => m.GetCustomAttribute<ConCommandAttribute>()?.commandName == words[0]);
             if(method == null) return false;

@@ -11,13 +11,10 @@ namespace RoR2 {
     public enum DamageColorIndex { Default }
 
     public struct DamageTypeCombo {
-        public static DamageTypeCombo GenericUtility => new DamageTypeCombo { damageSource = 4 };
-        public int damageSource;
+        public static DamageTypeCombo GenericUtility => default;
     }
 
-    public struct ProcChainMask {
-        public uint mask;
-    }
+    public struct ProcChainMask { }
 
     public class EffectComponent : MonoBehaviour {
         public string soundName;
@@ -53,11 +50,7 @@ namespace RoR2 {
 
         public static void PerformDamageServer(ref BlastAttackDamageInfo info) {
             if(!info.hitHealthComponent) return;
-            info.hitHealthComponent.TakeDamage(new DamageInfo {
-                damage = info.damage, attacker = info.attacker, position = info.position, force = info.force, crit = info.crit,
-                procCoefficient = info.procCoefficient, damageType = info.damageType, damageColorIndex = info.damageColorIndex,
-                canRejectForce = info.canRejectForce,
-            });
+            info.hitHealthComponent.TakeDamage(new DamageInfo { damage = info.damage, force = info.force });
         }
 
         /// <summary>A client's report reaches the server, which performs the damage.</summary>
@@ -92,9 +85,7 @@ namespace RoR2 {
     }
 
     public class TemporaryOverlayInstance {
-        readonly GameObject owner;
         CharacterModel model;
-        internal TemporaryOverlayInstance(GameObject owner) => this.owner = owner;
 
         public float duration;
         public Material originalMaterial;
@@ -110,7 +101,7 @@ namespace RoR2 {
     }
 
     public static class TemporaryOverlayManager {
-        public static TemporaryOverlayInstance AddOverlay(GameObject owner) => new TemporaryOverlayInstance(owner);
+        public static TemporaryOverlayInstance AddOverlay(GameObject owner) => new TemporaryOverlayInstance();
     }
 
     public static class TeleportOutController {
@@ -242,8 +233,6 @@ namespace RoR2 {
 }
 
 namespace RoR2.WwiseUtils {
-    /// <summary>Sets a Wwise RTPC on an object.</summary>
-    public struct RtpcSetter {
-        public string name;
-    }
+    /// <summary>Sets a Wwise RTPC on an object; here only so that the namespace the plugin names exists.</summary>
+    public struct RtpcSetter { }
 }

@@ -76,7 +76,6 @@ namespace RoR2.Networking {
         }
     }
 
-
     public class NetworkManagerSystem {
         public float filteredClientRttFixed;
         public string networkSceneName { get; private set; }

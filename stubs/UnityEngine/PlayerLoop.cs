@@ -111,6 +111,5 @@ namespace UnityEngine {
             }
             coroutine.done = true;
         }
-
     }
 }

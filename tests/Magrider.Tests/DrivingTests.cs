@@ -1,4 +1,3 @@
-using System.Reflection;
 using Magrider.Components;
 using MotorAPI;
 using RoR2;
@@ -20,8 +19,6 @@ public class DrivingTests {
         rig.viewer = m.AddComponent<PlayerCharacterMasterController>().networkUser = m.AddComponent<NetworkUser>();
         return rig;
     }
-
-    static float Fuel(MagriderController t) => (float)typeof(MagFuel).GetField("fuelRemaining", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(t.magFuel);
 
     [Fact]
     public void PlayerThrustsAlongFacingAndStrafesRight() {
@@ -97,10 +94,10 @@ public class DrivingTests {
         Assert.True(a.velocity.y > c.velocity.y + .1f);
         Assert.True(a.angularVelocity.z < -.03f);
         Assert.True(b.angularVelocity.z < 2 * a.angularVelocity.z);
-        Assert.True(Fuel(t[0]) < 1.5f);
+        Assert.True(Game.Fuel(t[0]) < 1.5f);
         Near(c.velocity, d.velocity);
         Near(c.angularVelocity, d.angularVelocity);
-        Assert.True(Fuel(t[3]) > 0);
+        Assert.True(Game.Fuel(t[3]) > 0);
         Assert.True(t[5].rigidbody.velocity.y > t[4].rigidbody.velocity.y + .1f);
     }
 
@@ -121,8 +118,8 @@ public class DrivingTests {
         Assert.Equal(.3f, t[0].rigidbody.angularVelocity.y, .01f);
         Assert.Equal(4 / 3f, t[0].rigidbody.velocity.x, .01f);
         Assert.True(t[0].body.isSprinting);
-        Assert.True(Fuel(t[1]) < 1.5f);
-        Assert.Equal(1.5f, Fuel(t[2]));
+        Assert.True(Game.Fuel(t[1]) < 1.5f);
+        Assert.Equal(1.5f, Game.Fuel(t[2]));
         Assert.False(t[2].body.isSprinting);
         Near(default, Vector3.ProjectOnPlane(t[3].rigidbody.velocity, Vector3.up) + t[3].rigidbody.angularVelocity);
     }

@@ -110,7 +110,13 @@ namespace Magrider.Tests {
         }
 
         /// <summary>Sets a serialized field, as the prefab would carry it.</summary>
-        internal static void Set(object component, string field, object value) =>
-            component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(component, value);
+        internal static void Set(object component, string field, object value) => Field(component, field).SetValue(component, value);
+
+        internal static object Get(object component, string field) => Field(component, field).GetValue(component);
+
+        static FieldInfo Field(object component, string field) =>
+            component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+
+        internal static float Fuel(MagriderController tank) => (float)Get(tank.magFuel, "fuelRemaining");
     }
 }

@@ -113,7 +113,7 @@ namespace Magrider.Tests {
             Object.Destroy(other.gameObject);
             var fuel = tank.magFuel;
             bool scene(Hook h) => h.target.Name == "ChangeSceneImplementation";
-            float sent() => (float)typeof(MagFuel).GetField("networkedFuelRemaining", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(fuel);
+            float sent() => (float)Game.Get(fuel, "networkedFuelRemaining");
             Assert.DoesNotContain(Hook.applied, scene);
             PlayerLoop.Step();
             Assert.Contains(Hook.applied, scene);

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using EntityStates;
 using Magrider.Components;
 using Magrider.SkillStates;
@@ -12,8 +11,6 @@ using Xunit;
 
 namespace Magrider.Tests {
     public class SkillTests {
-        static object Get(object o, string f) => o.GetType().GetField(f, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-        static float Fuel(MagriderController t) => (float)Get(t.magFuel, "fuelRemaining");
         static bool Posted(string e) => AkSoundEngine.postedEvents.Any(p => p.eventName == e);
 
         static EntityStateMachine Enter(Component tank, EntityState state) {
@@ -29,9 +26,9 @@ namespace Magrider.Tests {
             tank.inputBank.skill3.down = true;
             var machine = Enter(tank, new Magburner());
             Assert.True(tank.boost && Posted("magrider_engine_boost_loop_start"));
-            Assert.Equal(1.2f, Fuel(tank), 4);
+            Assert.Equal(1.2f, Game.Fuel(tank), 4);
             PlayerLoop.Step(30);
-            Assert.Equal(1.2f - 30 / 90f, Fuel(tank), 4);
+            Assert.Equal(1.2f - 30 / 90f, Game.Fuel(tank), 4);
             tank.inputBank.skill3.down = false;
             PlayerLoop.Step(2);
             Assert.False(tank.boost || machine.state is Magburner || !Posted("magrider_engine_boost_loop_stop"));
@@ -39,7 +36,7 @@ namespace Magrider.Tests {
             Enter(tank, new Magburner());
             for(int i = 0; i < 200 && machine.state is Magburner; i++) PlayerLoop.Step();
             Assert.False(tank.boost);
-            Assert.InRange(Fuel(tank), 0, .014f);
+            Assert.InRange(Game.Fuel(tank), 0, .014f);
         }
 
         [Fact]
@@ -72,7 +69,7 @@ namespace Magrider.Tests {
             Assert.Equal((.3f + 3 * .00625f) / 2.4f, image.fillAmount, 5);
             Assert.Equal(default, image.color);
 
-            Assert.Equal(Fuel(tank), Get(fuel, "networkedFuelRemaining"));
+            Assert.Equal(Game.Fuel(tank), Game.Get(fuel, "networkedFuelRemaining"));
             Game.Set(copy.magFuel, "networkedFuelRemaining", 1.2f);
             PlayerLoop.Step(10);
             Assert.Equal(-.35f, copy.transform.GetChild(0).Find("KnobL").localPosition.x, 5);
@@ -92,7 +89,7 @@ namespace Magrider.Tests {
             var machine = Enter(tank, new MagRecharge());
             Assert.False(tank.body.HasBuff(debuff));
             Assert.True(Posted("magrider_recharge"));
-            Assert.Equal(1.5f, Fuel(tank));
+            Assert.Equal(1.5f, Game.Fuel(tank));
             PlayerLoop.Step();
             Assert.IsType<GenericCharacterMain>(machine.state);
         }
