@@ -1,5 +1,6 @@
 // Stand-in for the Wwise sound engine (global namespace). Sound is a device: the stand-in keeps the
-// events posted and RTPC values set, so they can be read. Banks load from the base paths added.
+// events posted, so they can be read, and takes RTPC values without playing anything. Banks load from
+// the base paths added.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,8 +15,6 @@ public static class AkSoundEngine {
 
     /// <summary>Events posted, in order, with the object each was posted on and its playing id.</summary>
     public static readonly List<(string eventName, GameObject gameObject, uint playingID)> postedEvents = new List<(string, GameObject, uint)>();
-    /// <summary>RTPC values set on playing ids.</summary>
-    public static readonly Dictionary<(string rtpc, uint playingID), float> rtpcValues = new Dictionary<(string, uint), float>();
 
     public static uint PostEvent(string eventName, GameObject gameObject) {
         uint id = ++nextPlayingID;
@@ -29,10 +28,7 @@ public static class AkSoundEngine {
         return AKRESULT.AK_Success;
     }
 
-    public static AKRESULT SetRTPCValueByPlayingID(string rtpcName, float value, uint playingID) {
-        rtpcValues[(rtpcName, playingID)] = value;
-        return AKRESULT.AK_Success;
-    }
+    public static AKRESULT SetRTPCValueByPlayingID(string rtpcName, float value, uint playingID) => AKRESULT.AK_Success;
 }
 
 public static class AkCallbackManager {
