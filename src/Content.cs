@@ -106,6 +106,7 @@ namespace Magrider
             var pod = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Toolbot/RoboCratePod.prefab");
 
             yield return crosshair;
+            yield return pod;
             var body = contentPack.bodyPrefabs.Find("MagriderBody").GetComponent<CharacterBody>();
 
             // should be loaded by LoadAssetAsync

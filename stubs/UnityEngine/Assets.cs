@@ -22,8 +22,8 @@ namespace UnityEngine {
     public class SkinnedMeshRenderer : Component { }
 
     public class AsyncOperation {
-        readonly int startFrame = Time.frameCount;
-        public bool isDone => Time.frameCount > startFrame;
+        internal int doneFrame = Time.frameCount + 1;
+        public bool isDone => Time.frameCount >= doneFrame;
         public float progress => isDone ? 1 : 0;
     }
 

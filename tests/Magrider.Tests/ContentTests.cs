@@ -36,7 +36,11 @@ namespace Magrider.Tests {
             Assert.True(ContentManager.loaded);
         });
 
-        static T Asset<T>(string key) where T : Object => Addressables.LoadAssetAsync<T>(key).Result;
+        static T Asset<T>(string key) where T : Object {
+            var load = Addressables.LoadAssetAsync<T>(key);
+            PlayerLoop.Step();
+            return load.Result;
+        }
 
         [Fact]
         public void ContentManagerLoadsTheBundle() {
