@@ -15,7 +15,7 @@ namespace Magrider {
         #region Armor plates
         /// <summary>
         /// The cursor finds the armorPlate field load, then steps back to the Mathf.Max call before
-        /// it. The code emitted below runs right after that call.
+        /// it. The code emitted below runs right before that call, on the value it clamps.
         /// </summary>
         [Hook(typeof(HealthComponent), nameof(HealthComponent.TakeDamageProcess))]
         static void AddArmorPLates_IL_HealthComponent_TakeDamage(ILContext il) {
@@ -36,8 +36,7 @@ namespace Magrider {
                     return 0;
                 }
             }
-            // Step past Mathf.Max, then subtract func(this) from the value it left on the stack.
-            c.Index++;
+            // Subtract func(this) from the value that Mathf.Max then clamps to at least one.
             c.Emit(OpCodes.Ldarg_0);
             c.EmitDelegate(func);
             c.Emit(OpCodes.Sub);

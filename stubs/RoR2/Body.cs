@@ -88,10 +88,10 @@ namespace RoR2 {
 
         /// <summary>
         /// The plugin's IL hook anchors on the Mathf.Max before the first armorPlate read and subtracts
-        /// its flat armor right after it.
+        /// its flat armor from the value that call clamps to at least one.
         /// </summary>
         public void TakeDamageProcess(DamageInfo damageInfo) {
-            float damage = Mathf.Max(damageInfo.damage, 0);
+            float damage = Mathf.Max(1, damageInfo.damage);
             if(itemCounts.armorPlate > 0) {
                 damage = Mathf.Max(1, damage - 5 * itemCounts.armorPlate);
             }

@@ -32,11 +32,11 @@ namespace Magrider.Tests {
         static string Ops(IEnumerable<Instruction> ins) => string.Join(" ", ins.Select(x => x.OpCode.Name));
 
         [Fact]
-        public void ArmorPlatesSubtractTheTanksFlatArmorAfterMathfMax() {
+        public void ArmorPlatesSubtractTheTanksFlatArmorBeforeTheClampToOne() {
             var (tank, other) = Start();
             tank.body.level = 10;
-            var (ins, armor) = After("TakeDamageProcess", l => l.FindLastIndex(l.FindIndex(x => x.MatchLdfld<HealthComponent.ItemCounts>("armorPlate")), x => x.MatchCallOrCallvirt(typeof(Mathf), "Max")), 4);
-            Assert.Equal("ldarg.0 ldc.i4 call sub", Ops(ins));
+            var (ins, armor) = After("TakeDamageProcess", l => l.FindLastIndex(l.FindIndex(x => x.MatchLdfld<HealthComponent.ItemCounts>("armorPlate")), x => x.MatchCallOrCallvirt(typeof(Mathf), "Max")) - 5, 5);
+            Assert.Equal("ldarg.0 ldc.i4 call sub call", Ops(ins));
             Assert.Equal(6f, (float)armor.DynamicInvoke(tank.body.healthComponent), 4);
             Assert.Equal(0f, armor.DynamicInvoke(other.body.healthComponent));
         }
