@@ -51,7 +51,7 @@ namespace Magrider.Components
     {
         /// <summary>
         /// Single shared runner, created on the first AssignMotor and destroyed when the last motor
-        /// unassigns; OnDisable clears this field.
+        /// unassigns, which clears this field; a runner's OnDisable clears it only while it holds it.
         /// </summary>
         private static MagriderHoverSystem instance;
         private readonly List<MagriderHover> entites = new List<MagriderHover>();
@@ -74,11 +74,12 @@ namespace Magrider.Components
             if (instance.entites.Count == 0)
             {
                 Destroy(instance.gameObject);
+                instance = null;
             }
         }
 
         private void OnEnable() => instance = this;
-        private void OnDisable() => instance = null;
+        private void OnDisable() { if (instance == this) instance = null; }
 
         private static void EnsureInstance()
         {

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Object (UnityEngine): instance ids, names, the bool conversion and ==
 // that treat a destroyed object as null, Instantiate (copying a whole object with its components
-// and children) and Destroy.
+// and children) and Destroy, which during a frame takes effect at the frame's end, as Unity's does.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -23,11 +23,19 @@ namespace UnityEngine {
         public override int GetHashCode() => instanceID;
         public override string ToString() => $"{name} ({GetType().Name})";
 
+        static readonly List<Object> doomed = new List<Object>();
+
         public static void Destroy(Object obj) {
             if(IsNull(obj)) return;
-            if(obj is GameObject go) go.DestroyNow();
+            if(PlayerLoop.inFrame) doomed.Add(obj);
+            else if(obj is GameObject go) go.DestroyNow();
             else if(obj is Component c) c.gameObject.RemoveComponent(c);
             else obj.destroyed = true;
+        }
+
+        internal static void DestroyDoomed() {
+            foreach(var obj in doomed.ToArray()) Destroy(obj);
+            doomed.Clear();
         }
 
         public static void DontDestroyOnLoad(Object obj) { }

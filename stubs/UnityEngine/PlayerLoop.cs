@@ -1,6 +1,6 @@
 // Stand-in for Unity's engine loop (UnityEngine): Time, and PlayerLoop, the one entry that the host's
 // part calls to run physics steps and frames (Start, FixedUpdate, rigidbody integration, Update,
-// coroutines), since no engine runs here.
+// coroutines, then the objects destroyed during the frame), since no engine runs here.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,13 +17,16 @@ namespace UnityEngine {
 
     public static class PlayerLoop {
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        internal static bool inFrame;
 
         /// <summary>
         /// Runs <paramref name="steps"/> physics steps, each followed by a frame of the same length:
-        /// Start, FixedUpdate, rigidbody integration, then Update and the coroutines.
+        /// Start, FixedUpdate, rigidbody integration, then Update and the coroutines, and last the
+        /// objects destroyed during the frame.
         /// </summary>
         public static void Step(int steps = 1) {
             for(int i = 0; i < steps; i++) {
+                inFrame = true;
                 var behaviours = LiveBehaviours();
                 foreach(var b in behaviours) {
                     if(!b.started && b.isActiveAndEnabled) {
@@ -45,6 +48,8 @@ namespace UnityEngine {
                     if(b.isActiveAndEnabled) b.Invoke("Update");
                 }
                 RunCoroutines();
+                inFrame = false;
+                Object.DestroyDoomed();
             }
         }
 

@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -67,6 +68,18 @@ namespace Magrider.Tests {
             Object.Destroy(high.gameObject);
             Assert.Equal(1, runners());
             Object.Destroy(low.gameObject);
+            Assert.Equal(0, runners());
+            // The last hover leaves and comes back within one frame: it rejoins a runner that lives on.
+            var back = Game.Tank(new Vector3(-10, .5f, 0));
+            back.StartCoroutine(Rejoin());
+            IEnumerator Rejoin() {
+                yield return null;
+                back.hover.enabled = false;
+                back.hover.enabled = true;
+            }
+            PlayerLoop.Step();
+            Assert.Equal(1, runners());
+            Object.Destroy(back.gameObject);
             Assert.Equal(0, runners());
         }
     }
