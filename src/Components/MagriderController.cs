@@ -312,6 +312,8 @@ namespace Magrider.Components
             float? height = args.TryGetArgFloat(0);
             foreach (var magrider in InstanceTracker.GetInstancesList<MagriderController>())
             {
+                if (!magrider.hasAuthority)
+                    continue;
                 var rb = magrider.body.rigidbody;
 
                 if (height.HasValue)

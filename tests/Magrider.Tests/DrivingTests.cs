@@ -190,13 +190,14 @@ public class DrivingTests {
     }
 
     [Fact]
-    public void FlipCommandFlipsEveryTankOrWarns() {
+    public void FlipCommandFlipsOwnedTanksOrWarns() {
         Game.Start();
         Assert.Contains("No owned Magriders found", Game.Logged(() => RoR2.Console.SubmitCmd("magrider_flip 2")));
         var a = Game.Tank(V(0, 5, 0)).transform;
         var b = Game.Tank(V(10, 5, 0)).transform;
         a.rotation = Quaternion.Euler(0, 90, 0);
         b.rotation = Quaternion.Euler(0, 90, 180);
+        PlayerLoop.Step();
         RoR2.Console.SubmitCmd("magrider_flip 2");
         Near(V(0, 7, 0), a.position);
         Near(Vector3.right, a.forward);
