@@ -69,7 +69,7 @@ namespace Magrider.Tests {
             Assert.Equal(1, runners());
             Object.Destroy(low.gameObject);
             Assert.Equal(0, runners());
-            // The last hover leaves and comes back within one frame: it rejoins a runner that lives on.
+            // The last hover leaves and comes back within one frame: it joins a new runner that lives on.
             var back = Game.Tank(new Vector3(-10, .5f, 0));
             back.StartCoroutine(Rejoin());
             IEnumerator Rejoin() {
